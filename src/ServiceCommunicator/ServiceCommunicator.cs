@@ -326,7 +326,7 @@ namespace HPServiceCommunicator
 
 
                 _ipc = new IpcChannel(properties, clientSinkProvider, formatterSinkProvider);
-                ChannelServices.RegisterChannel(_ipc, true);
+                ChannelServices.RegisterChannel(_ipc, _ipc is ISecurableChannel);
                 RemotingConfiguration.RegisterWellKnownServiceType(typeof(ClientCallBackClass), "ClientCallBack.URI", WellKnownObjectMode.Singleton);
                 string[] urls = _ipc.GetUrlsForUri("ClientCallBack.URI");
 
@@ -647,13 +647,13 @@ namespace HPServiceCommunicator
         {
 
             Trace.WriteLine("OK Service is letting itself go. We need to do stuff as well.");
-            ChannelServices.UnregisterChannel(_ipc);
             _ccbc = null;
             _im = null;
             _clientServiceInit = false;
             _instance = null;
             Trace.WriteLine("Firing worker thread");
             workerThread.Start();
+            ChannelServices.UnregisterChannel(_ipc);
         }
 
         private void Ccbc_OnServiceCallBackEvent()
