@@ -326,7 +326,7 @@ namespace HPServiceCommunicator
 
 
                 _ipc = new IpcChannel(properties, clientSinkProvider, formatterSinkProvider);
-                ChannelServices.RegisterChannel(_ipc, _ipc is ISecurableChannel);
+                ChannelServices.RegisterChannel(_ipc, typeof(ISecurableChannel).IsInstanceOfType(_ipc));
                 RemotingConfiguration.RegisterWellKnownServiceType(typeof(ClientCallBackClass), "ClientCallBack.URI", WellKnownObjectMode.Singleton);
                 string[] urls = _ipc.GetUrlsForUri("ClientCallBack.URI");
 
