@@ -425,9 +425,44 @@ namespace HPServiceCommunicator
 
         }
 
+        /// <summary>
+        /// Finds the first device in the service's list that has the given address
+        /// </summary>
+        /// <param name="addr">The port name, IP address or MAC address of the device</param>
+        /// <param name="connMethod">Which of the three addresses addr is</param>
+        /// <param name="deviceGuid">Set to the GUID of the device that was found</param>
+        /// <returns>
+        /// True if a device has the address, otherwise false with deviceGuid left as it was
+        /// </returns>
         public bool GetHttpDevice(string addr, ConnectionMethod connMethod, ref string deviceGuid)
         {
-            return true;
+            ArrayList devices = null;
+            ReturnListOfDevices(ref devices);
+
+            foreach (PRINTER_INFORMATION_TRANSPORT_STRUCT device in devices ?? new ArrayList())
+            {
+                bool found = false;
+                switch (connMethod)
+                {
+                    case ConnectionMethod.CONNECTIONMETHOD_PORTNAME:
+                        found = addr == device.szPortName;
+                        break;
+                    case ConnectionMethod.CONNECTIONMETHOD_IPADDRESS:
+                        found = Array.IndexOf(device.IPv4Addresses ?? new string[0], addr) >= 0 || Array.IndexOf(device.IPv6Addresses ?? new string[0], addr) >= 0;
+                        break;
+                    case ConnectionMethod.CONNECTIONMETHOD_MACADDRESS:
+                        found = string.Equals(addr, device.MacAddress, StringComparison.OrdinalIgnoreCase);
+                        break;
+                }
+
+                if (found)
+                {
+                    deviceGuid = device.GUID;
+                    return true;
+                }
+            }
+
+            return false;
         }
 
         /// <summary>

@@ -212,6 +212,26 @@ namespace HPServiceCommunicator.Tests
         }
 
         [Fact]
+        public void GetHttpDeviceFindsADeviceByEachAddress()
+        {
+            string second = _service.GuidOf(_service.Second);
+            string guid = null;
+
+            Assert.True(_communicator.GetHttpDevice("IP_127.0.0.2", ServiceCommunicator.ConnectionMethod.CONNECTIONMETHOD_PORTNAME, ref guid));
+            Assert.Equal(second, guid);
+            guid = null;
+            Assert.True(_communicator.GetHttpDevice("127.0.0.2", ServiceCommunicator.ConnectionMethod.CONNECTIONMETHOD_IPADDRESS, ref guid));
+            Assert.Equal(second, guid);
+            guid = null;
+            Assert.True(_communicator.GetHttpDevice("aa:bb:cc:dd:ee:02", ServiceCommunicator.ConnectionMethod.CONNECTIONMETHOD_MACADDRESS, ref guid));
+            Assert.Equal(second, guid);
+
+            guid = "unchanged";
+            Assert.False(_communicator.GetHttpDevice("127.0.0.9", ServiceCommunicator.ConnectionMethod.CONNECTIONMETHOD_IPADDRESS, ref guid));
+            Assert.Equal("unchanged", guid);
+        }
+
+        [Fact]
         public void DeviceEventsReachTheSubscriberForItsTypesOnly()
         {
             string guid = _service.GuidOf(_service.First);
