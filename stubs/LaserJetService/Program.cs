@@ -36,6 +36,7 @@ namespace LaserJetService
         private static List<string> _connectionClients = new List<string>();
         // the event types of each subscription, keyed by device GUID and client GUID
         private static Dictionary<string, List<ServiceCommunicator.EventTypes>> _subscriptions = new Dictionary<string, List<ServiceCommunicator.EventTypes>>();
+        // only the standard input loop raises events
         private static int _agingStamp;
 
         #region Start
@@ -378,7 +379,7 @@ namespace LaserJetService
         {
             lock (_lock)
             {
-                registered = _deviceLines.ContainsKey(deviceGuid);
+                registered = FindDevice(deviceGuid) != null;
                 if (registered)
                 {
                     _subscriptions[deviceGuid + " " + clientGuid] = new List<ServiceCommunicator.EventTypes>(types);
@@ -417,10 +418,7 @@ namespace LaserJetService
         private static void RaiseEvent(string deviceGuid, ServiceCommunicator.EventTypes type, string url, string resourceType)
         {
             EventingPacket packet = new EventingPacket(deviceGuid);
-            lock (_lock)
-            {
-                packet.StoreEventInfo(type, (++_agingStamp).ToString(), url, resourceType);
-            }
+            packet.StoreEventInfo(type, (++_agingStamp).ToString(), url, resourceType);
 
             foreach (EventingPacket.SubPacket subPacket in packet.ListOfEvents)
             {

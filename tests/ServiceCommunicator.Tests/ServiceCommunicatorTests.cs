@@ -101,7 +101,7 @@ namespace HPServiceCommunicator.Tests
 
         public string GuidOf(Device device)
         {
-            return Devices().Single(d => device.Line.StartsWith(d.Address + ":" + d.dwPortNum)).GUID;
+            return Devices().Single(d => device.Line.Split(',')[0] == d.Address + ":" + d.dwPortNum).GUID;
         }
 
         public void Dispose()
