@@ -805,7 +805,10 @@ namespace HPServiceCommunicator
         {
             EventingPacket.SubPacket packet = (EventingPacket.SubPacket)stateInfo;
             DeviceEventingConfig data = (DeviceEventingConfig)_registeredEventingDevices[packet.DeviceGuid];
-            data.CallBack(packet);
+            if (data != null)
+            {
+                data.CallBack(packet);
+            }
         }
 
         private void NotifyClientServiceExiting()
