@@ -231,7 +231,7 @@ namespace HPServiceCommunicator
         /// <summary>
         /// The only public and static method to access the Communicator object. Use it to create a new instance
         /// of 'this' class in its encapsulated scope. After creating the object, it will connect to the service,
-        /// establish a callback channel, nail down an ICP port.
+        /// establish a callback channel, nail down an IPC port.
         /// </summary>
         /// <returns>A copy of 'this' object</returns>
         public static ServiceCommunicator Instance()
@@ -300,7 +300,7 @@ namespace HPServiceCommunicator
 
         #endregion
 
-        #region Connetion Methods
+        #region Connection Methods
 
         /// <summary>
         /// Pulled this method out that was duplicated in the constructor in order to vet out
@@ -470,7 +470,7 @@ namespace HPServiceCommunicator
         /// </summary>
         /// <param name="DeviceGuid">The devices guid that you need to send a request to</param>
         /// <param name="Request">The request (DeviceRequest) that you going to send to the specified device</param>
-        /// <param name="Response">A DeviceResponse object that has been marshalled across the stateful boy/process boundary that must be disposed of by the client!!!</param>
+        /// <param name="Response">A DeviceResponse object that has been marshalled across the app domain/process boundary that must be disposed of by the client!!!</param>
         /// <remarks>
         /// Basically this method acts as the intermediary for the .NET app to the C++ object underneath it which calls the RC_HTTP_Helper methods.
         /// </remarks>
@@ -491,7 +491,7 @@ namespace HPServiceCommunicator
         /// </summary>
         /// <param name="DeviceGuid">The devices guid that you need to send a request to</param>
         /// <param name="Request">The request (DeviceRequest[]) that you going to send to the specified device</param>
-        /// <param name="Response">DeviceResponse[] objects that has been marshalled across the stateful boy/process boundary that must be disposed of by the client!!!</param>
+        /// <param name="Response">DeviceResponse[] objects that has been marshalled across the app domain/process boundary that must be disposed of by the client!!!</param>
         /// <returns>
         /// Returns false if it is not able to send the request and/or receive the response from the service.
         /// </returns>
@@ -507,7 +507,7 @@ namespace HPServiceCommunicator
         /// </summary>
         /// <param name="DeviceGuid">The devices guid that you need to send a request to</param>
         /// <param name="Request">The request (DeviceRequest) that you going to send to the specified device</param>
-        /// <param name="Response">A DeviceResponse object that has been marshalled across the stateful boy/process boundary that must be disposed of by the client!!!</param>
+        /// <param name="Response">A DeviceResponse object that has been marshalled across the app domain/process boundary that must be disposed of by the client!!!</param>
         /// <returns>
         /// Returns false if it is not able to send the request and/or receive the response from the service.
         /// </returns>
@@ -523,7 +523,7 @@ namespace HPServiceCommunicator
         /// </summary>
         /// <param name="DeviceGuid">The devices guid that you need to send a request to</param>
         /// <param name="Request">The request (DeviceRequest) that you going to send to the specified device</param>
-        /// <param name="Response">A DeviceResponse object that has been marshalled across the stateful boy/process boundary that must be disposed of by the client!!!</param>
+        /// <param name="Response">A DeviceResponse object that has been marshalled across the app domain/process boundary that must be disposed of by the client!!!</param>
         /// <returns>
         /// Returns false if it is not able to send the request and/or receive the response from the service.
         /// </returns>
@@ -539,7 +539,7 @@ namespace HPServiceCommunicator
         /// </summary>
         /// <param name="DeviceGuid">The devices guid that you need to send a request to</param>
         /// <param name="Request">The request (DeviceRequest) that you going to send to the specified device</param>
-        /// <param name="Response">A DeviceResponse object that has been marshalled across the stateful boy/process boundary that must be disposed of by the client!!!</param>
+        /// <param name="Response">A DeviceResponse object that has been marshalled across the app domain/process boundary that must be disposed of by the client!!!</param>
         /// <returns>
         /// Returns false if it is not able to send the request and/or receive the response from the service.
         /// </returns>
