@@ -154,11 +154,10 @@ namespace HPServiceCommunicator
                     uint domainNameLength = (uint)domainName.Capacity;
                     SID_NAME_USE sidUse;
                     IntPtr sidPtr;
-                    byte[] sid = null;
 
                     ConvertStringSidToSid("S-1-1-0", out sidPtr);
                     int sidLength = GetLengthSid(sidPtr);
-                    sid = new byte[sidLength];
+                    byte[] sid = new byte[sidLength];
                     Marshal.Copy(sidPtr, sid, 0, sidLength);
                     Marshal.FreeHGlobal(sidPtr);
 
@@ -261,21 +260,15 @@ namespace HPServiceCommunicator
                         isServiceRunning = true;
                     }
                 }
-                catch (InvalidOperationException ioe)
+                catch (InvalidOperationException)
                 {
                     // In case the service is already running or starting.
-                    string s = ioe.Message;
                     isServiceRunning = false;
                 }
 
                 if (isServiceRunning)
                 {
-                    string clientGuid;
-                    ServiceCommunicator obj;
-
-
-                    clientGuid = Guid.NewGuid().ToString();
-                    obj = new ServiceCommunicator(clientGuid);
+                    ServiceCommunicator obj = new ServiceCommunicator(Guid.NewGuid().ToString());
                     _instance = obj;
 
                     if (obj.ConnectToService() == true)
